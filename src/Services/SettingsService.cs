@@ -1,6 +1,7 @@
 using UnitsNet;
 
 using Microsoft.Maui.Storage;
+using WalkingPadRemote.Models;
 
 namespace WalkingPadRemote.Services
 {

@@ -47,7 +47,7 @@ public class Index : ComponentBase, IDisposable
     {
         var connectedDevice = bluetooth.ConnectedDevice;
         var isConnected = connectedDevice != null && connectedDevice.State == DeviceState.Connected;
-        var isMetric = device.UnitType == WalkingPadUnitEnum.Metric;
+        var isMetric = device.UnitType == UnitType.Metric;
         var showDay = settings.DistanceDisplay == DistanceDisplayType.Day;
         var isRunning = IsTreadmillRunning();
 
@@ -548,7 +548,7 @@ public class Index : ComponentBase, IDisposable
     {
         var speed = 0.0;
 
-        if (device.UnitType == WalkingPadUnitEnum.Metric)
+        if (device.UnitType == UnitType.Metric)
         {
             speed = device.BeltSpeed.KilometersPerHour;
 
@@ -575,7 +575,7 @@ public class Index : ComponentBase, IDisposable
 
         if (targetSpeed.KilometersPerHour > 6)
         {
-            if (device.UnitType == WalkingPadUnitEnum.Metric)
+            if (device.UnitType == UnitType.Metric)
             {
                 targetSpeed = Speed.FromKilometersPerHour(6);
             }
@@ -593,7 +593,7 @@ public class Index : ComponentBase, IDisposable
             InitializeTargetSpeed();
         }
 
-        if (device.UnitType == WalkingPadUnitEnum.Metric)
+        if (device.UnitType == UnitType.Metric)
         {
             targetSpeed += Speed.FromKilometersPerHour(.5);
         }
@@ -625,7 +625,7 @@ public class Index : ComponentBase, IDisposable
             InitializeTargetSpeed();
         }
 
-        if (device.UnitType == WalkingPadUnitEnum.Metric)
+        if (device.UnitType == UnitType.Metric)
         {
             targetSpeed -= Speed.FromKilometersPerHour(.5);
         }

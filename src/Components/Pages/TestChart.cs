@@ -72,14 +72,14 @@ namespace WalkingPadRemote.Components.Pages
                 {
                     Filter = new StatesFilter
                     {
-                        Type = StatesFilterType.None
+                        Type = StatesFilterType.none
                     }
                 },
                 Active = new StatesActive
                 {
                     Filter = new StatesFilter
                     {
-                        Type = StatesFilterType.None
+                        Type = StatesFilterType.none
                     }
                 }
             };

@@ -1,0 +1,6 @@
+namespace BLE.Client.Helpers;
+
+public interface IPlatformHelpers
+{
+    Task<PermissionStatus> CheckAndRequestBluetoothPermissions();
+}

@@ -1,0 +1,3 @@
+namespace WalkingPadRemote.Models;
+
+public enum DistanceDisplayType { Session, Day }

@@ -1,0 +1,3 @@
+namespace WalkingPadRemote.Models;
+
+public enum MeasureType { Miles, Kilometers, Steps, Minutes }
