@@ -220,6 +220,7 @@ namespace WalkingPadRemote.Components.Pages
 
         public void OpenFolder()
         {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(FileSystem.Current.AppDataDirectory) { UseShellExecute = true });
         }
 
 

@@ -30,6 +30,8 @@ namespace WalkingPadRemote.Components.Pages
             builder.AddMarkupContent(9, "<p class=\"mb-3\"><a href=\"/distancedisplaysettings\" class=\"btn btn-secondary btn-block\">Change Display (by Day or Session)</a></p>\n\n    ");
             builder.AddMarkupContent(10, "<p class=\"mb-3\"><a href=\"/backupandsync\" class=\"btn btn-secondary btn-block\">Cloud Backup and Sync ☁</a></p>\n\n    ");
             builder.AddMarkupContent(11, "<p class=\"mb-3\"><a href=\"/autostopsettings\" class=\"btn btn-secondary btn-block\">Configure Auto Stop</a></p>");
+            builder.AddMarkupContent(13, "<p class=\"mb-3\"><a href=\"/heartrateconnection\" class=\"btn btn-secondary btn-block\">Connect To Heart Rate Monitor</a></p>");
+            builder.AddMarkupContent(14, "<p class=\"mb-3\"><a href=\"/heartratetarget\" class=\"btn btn-secondary btn-block\">Set Heart Rate Zones</a></p>");
             if (dev.IsDeveloper)
             {
                 builder.AddMarkupContent(12, "<p class=\"mb-3\"><a href=\"/debug\" class=\"btn btn-secondary btn-block\">Developer Data</a></p>");

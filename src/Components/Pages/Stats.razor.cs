@@ -203,9 +203,9 @@ partial class Stats : ComponentBase, IDisposable
     [Inject]
     WalkingPadDeviceService device { get; set; } = null!;
 
-    GridSort<HistoryEntry> sortByDistance,
-        sortByRuntime,
-        sortByCreateTime,
+    GridSort<HistoryEntry> sortByDistance = GridSort<HistoryEntry>.ByAscending(x => x.DistanceInKilometers),
+        sortByRuntime = GridSort<HistoryEntry>.ByAscending(x => x.RunTimeInSeconds),
+        sortByCreateTime = GridSort<HistoryEntry>.ByAscending(x => x.CreatedOnUtc),
         sortByAverageHeartRate,
         sortByHrGrey,
         sortByHrGreen,
