@@ -11,6 +11,7 @@ namespace WalkingPadRemote.Components.Shared
         [Parameter] public PageEnum CurrentPage { get; set; }
         [Parameter] public bool SettingsDevSwitch { get; set; }
         [Inject] DevService dev { get; set; }
+        [Inject] NavigationManager navigation { get; set; }
 
         public int RequestCount { get; set; }
 
@@ -27,6 +28,8 @@ namespace WalkingPadRemote.Components.Shared
                 {
                     dev.SetUserAsDeveloper();
                 }
+                // The page around the menu shows or hides its developer link
+                navigation.Refresh(forceReload: true);
             }
             StateHasChanged();
         }
