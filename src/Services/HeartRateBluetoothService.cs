@@ -81,7 +81,7 @@ public class HeartRateBluetoothService
         try
         {
             Devices.Clear();
-
+            SelectedDeviceId = Guid.Empty;
 
             var scanFilterOptions = new Plugin.BLE.Abstractions.ScanFilterOptions()
             {

@@ -91,6 +91,7 @@ public class TreadmillBluetoothService
         try
         {
             Devices.Clear();
+            SelectedDeviceId = Guid.Empty;
             var scanFilterOptions = new ScanFilterOptions() { ServiceUuids = new[] { TreadmillServiceId } };
 
             // Scan for advertised devices, it will call the event "OnBluetoothDeviceDiscovered"

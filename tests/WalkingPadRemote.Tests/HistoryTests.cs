@@ -12,14 +12,24 @@ public class HistoryTests(AppFixture app)
     private readonly WalkingPadDeviceService device = app.Get<WalkingPadDeviceService>();
     private readonly TreadmillBluetoothService bluetooth = app.Get<TreadmillBluetoothService>();
 
-    private List<HistoryEntry> Saved() =>
-        JsonSerializer.Deserialize<List<HistoryEntry>>(File.ReadAllText(Path.Combine(app.DataFolder, "history.json")))!;
+    // history.json, or nothing while it is being replaced
+    private List<HistoryEntry> Saved()
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<List<HistoryEntry>>(File.ReadAllText(Path.Combine(app.DataFolder, "history.json")))!;
+        }
+        catch (Exception e) when (e is IOException or JsonException)
+        {
+            return [];
+        }
+    }
 
     [Fact]
     public async Task A_Session_IsSavedWhenTheNextOneStartsAndCounted()
     {
         await app.ConnectTreadmill();
-        var stepsBefore = app.Get<StatsService>().StepsTodayLive;
+        var stats = app.Get<StatsService>();
 
         await bluetooth.Start();
         await AppFixture.Until(() => device.BeltState == BeltState.Running);
@@ -29,13 +39,14 @@ public class HistoryTests(AppFixture app)
         await AppFixture.Until(() => device.BeltState == BeltState.Stopped);
         var session = history.CurrentHistoryEntry!;
         Assert.Equal((int)device.StepCount, session.StepCount);
+        var stepsBefore = stats.StepsToday;
 
         await bluetooth.Start();
-        await AppFixture.Until(() => history.CurrentHistoryEntry != session);
+        await AppFixture.Until(() => Saved().Any(x => x.Id == session.Id));
         var saved = Saved().Single(x => x.Id == session.Id);
         Assert.True(saved.DistanceInKilometers >= 0.02);
         Assert.Equal(DateTime.Now.Date, saved.ForDate.Date);
-        Assert.True(app.Get<StatsService>().StepsTodayLive >= stepsBefore + saved.StepCount);
+        await AppFixture.Until(() => stats.StepsToday == stepsBefore + saved.StepCount);
         await bluetooth.SetSpeedMin();
     }
 

@@ -1,0 +1,101 @@
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using WalkingPadRemote.Components.Layout;
+using WalkingPadRemote.Components.Pages;
+using WalkingPadRemote.Models;
+using WalkingPadRemote.Services;
+using Index = WalkingPadRemote.Components.Pages.Index;
+
+namespace WalkingPadRemote.Tests;
+
+[Collection("App")]
+public class SettingsTests(AppFixture app)
+{
+    private readonly SettingsService settings = app.Get<SettingsService>();
+
+    private string SavedPreferences() => File.ReadAllText(Path.Combine(app.DataFolder, "preferences.json"));
+
+    [Fact]
+    public void SettingsMenu_TappedFiveTimes_TogglesTheDeveloperPages()
+    {
+        var dev = app.Get<DevService>();
+        dev.SetUserAsNormal();
+        using var tab = app.NewContext();
+        var page = tab.Render<Settings>();
+        Assert.Contains(page.FindAll("a"), a => a.GetAttribute("href") == "/heartrateconnection");
+        Assert.Contains(page.FindAll("a"), a => a.GetAttribute("href") == "/heartratetarget");
+        Assert.DoesNotContain("Developer Data", page.Markup);
+
+        for (var tap = 0; tap < 5; tap++)
+            page.FindAll("a").First(a => a.TextContent == "Settings" && !a.HasAttribute("href")).Click();
+
+        Assert.True(dev.IsDeveloper);
+        Assert.Contains("Developer Data", tab.Render<Settings>().Markup);
+    }
+
+    [Fact]
+    public void AnUnhandledException_ShowsTheErrorPage_AndGoBackReturns()
+    {
+        using var tab = app.NewContext();
+        var layout = tab.Render<MainLayout>(p => p.Add(x => x.Body, (RenderFragment)(b => { b.OpenComponent<Debug>(0); b.CloseComponent(); })));
+
+        layout.FindAll("button").Single(b => b.TextContent == "Throw Unhandled Exception").Click();
+        Assert.Contains("Error detected", layout.Markup);
+        layout.FindAll("button").Single(b => b.TextContent.Trim() == "Go Back To App").Click();
+        Assert.Contains("Throw Unhandled Exception", layout.Markup);
+    }
+
+    [Fact]
+    public async Task QuickOptions_AreNamedSetAndKept()
+    {
+        await app.ConnectTreadmill();
+        using var tab = app.NewContext();
+        var page = tab.Render<TextSettings>();
+
+        page.FindAll("input.form-control").First(i => i.GetAttribute("value") == settings.SlowSpeedName).Change("Stroll");
+        page.FindAll("input[type=number]")[0].Change("2.5");
+        page.FindAll("select")[0].Change("false");
+
+        Assert.Contains("\"SlowSpeedName\":\"Stroll\"", SavedPreferences());
+        Assert.Equal(2.5, settings.SlowSpeed.KilometersPerHour, 3);
+        Assert.DoesNotContain("Stroll", tab.Render<Index>().Markup);
+        page.FindAll("select")[0].Change("true");
+        Assert.Contains("Stroll", tab.Render<Index>().Markup);
+    }
+
+    [Fact]
+    public void DisplayByDay_ShowsTodaysTotalsOnTheRemote()
+    {
+        using var tab = app.NewContext();
+        var page = tab.Render<DistanceDisplaySettings>();
+        try
+        {
+            page.Find("select").Change(DistanceDisplayType.Day.ToString());
+            Assert.Contains("\"DistanceDisplay\":\"1\"", SavedPreferences());
+            var remote = tab.Render<Index>();
+            Assert.Contains("Today", remote.Markup);
+            Assert.Contains(app.Get<StatsService>().StepsTodayLive.ToString("n0"), remote.Markup);
+        }
+        finally
+        {
+            settings.DistanceDisplay = DistanceDisplayType.Session;
+        }
+    }
+
+    [Fact]
+    public void HeartRateZones_AreSetFromAgeOrByHand()
+    {
+        using var tab = app.NewContext();
+        var page = tab.Render<HeartRateTargetSettings>();
+
+        page.FindAll("input")[0].Change("40");
+        page.Find("button").Click();
+        Assert.Equal((108, 125, 144, 162), (settings.HRGreyZone, settings.HRBlueZone, settings.HRGreenZone, settings.HROrangeZone));
+        Assert.Contains("Above 163", page.Markup);
+
+        page.FindAll("input")[1].Change("100");
+        Assert.Equal(100, settings.HRGreyZone);
+        Assert.Contains("101 to", page.Markup);
+        Assert.Contains("\"HRGreyZone\":\"100\"", SavedPreferences());
+    }
+}
