@@ -1,4 +1,7 @@
+using AngleSharp.Dom;
 using Bunit;
+using Bunit.Rendering;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.BLE.Abstractions;
 using WalkingPadRemote.Models;
@@ -44,7 +47,24 @@ public class AppFixture
         }
         await bluetooth.SetDeviceToManual();
         await bluetooth.SetSpeedMin();
-        await Until(() => device.BeltState == BeltState.Stopped && device.DeviceMode == DeviceMode.Manual);
+        await bluetooth.SetDeviceToMetric();
+        await Until(() => device.BeltState == BeltState.Stopped && device.DeviceMode == DeviceMode.Manual && device.UnitType == UnitType.Metric);
+    }
+
+    // A live page redraws as the devices report, so an event aimed at the drawing before is aimed again
+    public static void Act<T>(IRenderedComponent<T> page, Func<IRenderedComponent<T>, IElement> find, Action<IElement> action) where T : IComponent
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                action(find(page));
+                return;
+            }
+            catch (UnknownEventHandlerIdException) when (attempt < 10)
+            {
+            }
+        }
     }
 
     public static async Task Until(Func<bool> condition, int seconds = 15)

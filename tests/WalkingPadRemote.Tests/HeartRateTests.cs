@@ -21,9 +21,9 @@ public class HeartRateTests(AppFixture app)
         if (heartRate.ConnectedDevice is not null)
             await heartRate.DisconnectFromDevice();
         var page = tab.Render<HeartRateConnection>();
-        page.FindAll("button").Single(b => b.TextContent.Contains("Scan")).Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent.Contains("Scan")), e => e.Click());
         page.WaitForAssertion(() => Assert.Contains("HRM Pro_180d", page.Find("select").TextContent), TimeSpan.FromSeconds(5));
-        page.FindAll("button").Single(b => b.TextContent == "Connect").Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Connect"), e => e.Click());
         page.WaitForAssertion(() => Assert.Contains(page.FindAll("button"), b => b.TextContent == "Connected"), TimeSpan.FromSeconds(5));
     }
 
@@ -47,7 +47,7 @@ public class HeartRateTests(AppFixture app)
         await bluetooth.SetSpeed(UnitsNet.Speed.FromKilometersPerHour(4));
         await AppFixture.Until(() => heartRate.BPM is >= 130 and < 148);
         remote.WaitForAssertion(() => Assert.Equal(heartRate.BPM.ToString(), remote.Find("span.text-success").TextContent));
-        await AppFixture.Until(() => app.Get<HistoryService>().CurrentHistoryEntry!.HrGreenInSeconds > 0);
+        await AppFixture.Until(() => app.Get<HistoryService>().CurrentHistoryEntry?.HrGreenInSeconds > 0);
         await bluetooth.SetSpeedMin();
     }
 

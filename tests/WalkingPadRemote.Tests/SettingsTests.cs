@@ -27,7 +27,7 @@ public class SettingsTests(AppFixture app)
         Assert.DoesNotContain("Developer Data", page.Markup);
 
         for (var tap = 0; tap < 5; tap++)
-            page.FindAll("a").First(a => a.TextContent == "Settings" && !a.HasAttribute("href")).Click();
+            AppFixture.Act(page, p => p.FindAll("a").First(a => a.TextContent == "Settings" && !a.HasAttribute("href")), e => e.Click());
 
         Assert.True(dev.IsDeveloper);
         Assert.Contains("Developer Data", tab.Render<Settings>().Markup);
@@ -39,9 +39,9 @@ public class SettingsTests(AppFixture app)
         using var tab = app.NewContext();
         var layout = tab.Render<MainLayout>(p => p.Add(x => x.Body, (RenderFragment)(b => { b.OpenComponent<Debug>(0); b.CloseComponent(); })));
 
-        layout.FindAll("button").Single(b => b.TextContent == "Throw Unhandled Exception").Click();
+        AppFixture.Act(layout, p => p.FindAll("button").Single(b => b.TextContent == "Throw Unhandled Exception"), e => e.Click());
         Assert.Contains("Error detected", layout.Markup);
-        layout.FindAll("button").Single(b => b.TextContent.Trim() == "Go Back To App").Click();
+        AppFixture.Act(layout, p => p.FindAll("button").Single(b => b.TextContent.Trim() == "Go Back To App"), e => e.Click());
         Assert.Contains("Throw Unhandled Exception", layout.Markup);
     }
 
@@ -52,14 +52,14 @@ public class SettingsTests(AppFixture app)
         using var tab = app.NewContext();
         var page = tab.Render<TextSettings>();
 
-        page.FindAll("input.form-control").First(i => i.GetAttribute("value") == settings.SlowSpeedName).Change("Stroll");
-        page.FindAll("input[type=number]")[0].Change("2.5");
-        page.FindAll("select")[0].Change("false");
+        AppFixture.Act(page, p => p.FindAll("input.form-control").First(i => i.GetAttribute("value") == settings.SlowSpeedName), e => e.Change("Stroll"));
+        AppFixture.Act(page, p => p.FindAll("input[type=number]")[0], e => e.Change("2.5"));
+        AppFixture.Act(page, p => p.FindAll("select")[0], e => e.Change("false"));
 
         Assert.Contains("\"SlowSpeedName\":\"Stroll\"", SavedPreferences());
         Assert.Equal(2.5, settings.SlowSpeed.KilometersPerHour, 3);
         Assert.DoesNotContain("Stroll", tab.Render<Index>().Markup);
-        page.FindAll("select")[0].Change("true");
+        AppFixture.Act(page, p => p.FindAll("select")[0], e => e.Change("true"));
         Assert.Contains("Stroll", tab.Render<Index>().Markup);
     }
 
@@ -70,7 +70,7 @@ public class SettingsTests(AppFixture app)
         var page = tab.Render<DistanceDisplaySettings>();
         try
         {
-            page.Find("select").Change(DistanceDisplayType.Day.ToString());
+            AppFixture.Act(page, p => p.Find("select"), e => e.Change(DistanceDisplayType.Day.ToString()));
             Assert.Contains("\"DistanceDisplay\":\"1\"", SavedPreferences());
             var remote = tab.Render<Index>();
             Assert.Contains("Today", remote.Markup);
@@ -88,12 +88,12 @@ public class SettingsTests(AppFixture app)
         using var tab = app.NewContext();
         var page = tab.Render<HeartRateTargetSettings>();
 
-        page.FindAll("input")[0].Change("40");
-        page.Find("button").Click();
+        AppFixture.Act(page, p => p.FindAll("input")[0], e => e.Change("40"));
+        AppFixture.Act(page, p => p.Find("button"), e => e.Click());
         Assert.Equal((108, 125, 144, 162), (settings.HRGreyZone, settings.HRBlueZone, settings.HRGreenZone, settings.HROrangeZone));
         Assert.Contains("Above 163", page.Markup);
 
-        page.FindAll("input")[1].Change("100");
+        AppFixture.Act(page, p => p.FindAll("input")[1], e => e.Change("100"));
         Assert.Equal(100, settings.HRGreyZone);
         Assert.Contains("101 to", page.Markup);
         Assert.Contains("\"HRGreyZone\":\"100\"", SavedPreferences());

@@ -27,7 +27,7 @@ public class StatsTests(AppFixture app)
 
     private static void MoveMonth(IRenderedComponent<Stats> page, string button, DateTime month)
     {
-        page.Find("button." + button).Click();
+        AppFixture.Act(page, p => p.Find("button." + button), e => e.Click());
         page.WaitForAssertion(() => Assert.Equal(month.ToString("MMMM yyyy"), page.Find(".month").TextContent));
     }
 
@@ -53,10 +53,10 @@ public class StatsTests(AppFixture app)
         Assert.DoesNotContain(today.StepCount.ToString(), page.Find("table.table-striped").TextContent);
         MoveMonth(page, "next", DateTime.Now);
 
-        page.FindAll("button").Single(b => b.TextContent == "Cards").Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Cards"), e => e.Click());
         page.WaitForAssertion(() => Assert.Contains(page.FindAll(".card"), c => c.TextContent.Contains(today.StepCount.ToString("n0"))));
         Assert.NotEmpty(page.FindAll(".apex-bar"));
-        page.FindAll("button").Single(b => b.TextContent == "Table").Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Table"), e => e.Click());
         Assert.NotNull(page.Find("table.table-striped"));
     }
 
@@ -74,10 +74,10 @@ public class StatsTests(AppFixture app)
 
         foreach (var (index, title) in new[] { (1, "Time"), (2, "Distance") })
         {
-            page.FindAll("button.col-title").Single(b => b.TextContent.Contains(title)).Click();
+            AppFixture.Act(page, p => p.FindAll("button.col-title").Single(b => b.TextContent.Contains(title)), e => e.Click());
             var ascending = Column(index);
             Assert.Equal(ascending.OrderBy(x => double.Parse(x.Split(' ')[0].Replace(":", ""))), ascending);
-            page.FindAll("button.col-title").Single(b => b.TextContent.Contains(title)).Click();
+            AppFixture.Act(page, p => p.FindAll("button.col-title").Single(b => b.TextContent.Contains(title)), e => e.Click());
             Assert.Equal(Enumerable.Reverse(ascending), Column(index));
         }
     }

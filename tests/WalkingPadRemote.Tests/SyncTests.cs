@@ -52,14 +52,14 @@ public class SyncTests(AppFixture app) : IAsyncLifetime
         history.History.Add(new HistoryEntry { Id = Guid.NewGuid(), RunTimeInSeconds = 60, DistanceInKilometers = 0.1 });
         using var tab = app.NewContext();
         var page = tab.Render<BackupAndSync>();
-        void Connect() => page.FindAll("button").Single(b => b.TextContent == "Connect to Email").Click();
+        void Connect() => AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Connect to Email"), e => e.Click());
 
         Connect();
         Assert.Contains("Please enter an email", page.Markup);
-        page.Find("input").Change("abc");
+        AppFixture.Act(page, p => p.Find("input"), e => e.Change("abc"));
         Connect();
         Assert.Contains("Email not formatted properly", page.Markup);
-        page.Find("input").Change("walker@example.com");
+        AppFixture.Act(page, p => p.Find("input"), e => e.Change("walker@example.com"));
         Connect();
 
         page.WaitForAssertion(() => Assert.Contains("Backup and Sync Linked", page.Markup), TimeSpan.FromSeconds(10));
@@ -69,12 +69,12 @@ public class SyncTests(AppFixture app) : IAsyncLifetime
 
         var later = new HistoryEntry { Id = Guid.NewGuid(), RunTimeInSeconds = 90, DistanceInKilometers = 0.2 };
         history.History.Add(later);
-        page.FindAll("button").Single(b => b.TextContent == "Manual Sync").Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Manual Sync"), e => e.Click());
         page.WaitForAssertion(() => Assert.Contains(page.FindAll("button"), b => b.TextContent == "Manual Sync"), TimeSpan.FromSeconds(10));
         Assert.Contains(later.Id, (await HeldFor("walker@example.com")).Select(x => x.Id));
         Assert.Empty(await HeldFor("someone.else@example.com"));
 
-        page.FindAll("button").Single(b => b.TextContent == "Unlink").Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Unlink"), e => e.Click());
         Assert.Contains("Connect to Email", page.Markup);
         Assert.False(apiClient.IsAuthenticated());
     }
@@ -90,7 +90,7 @@ public class SyncTests(AppFixture app) : IAsyncLifetime
         app.Get<DevService>().SetServerAsProd();
         using var tab = app.NewContext();
         var page = tab.Render<BackupAndSync>();
-        page.FindAll("button").Single(b => b.TextContent == "Manual Sync").Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Manual Sync"), e => e.Click());
         page.WaitForAssertion(() => Assert.Contains("Error: ", page.Markup), TimeSpan.FromSeconds(10));
         Assert.False(history.IsSyncingWithServer);
     }

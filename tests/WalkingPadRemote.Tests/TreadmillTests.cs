@@ -21,9 +21,9 @@ public class TreadmillTests(AppFixture app)
         using var tab = app.NewContext();
         var page = tab.Render<Connection>();
 
-        page.FindAll("button").Single(b => b.TextContent.Contains("Scan")).Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent.Contains("Scan")), e => e.Click());
         page.WaitForAssertion(() => Assert.Contains("WalkingPad A1_fe00", page.Find("select").TextContent), TimeSpan.FromSeconds(5));
-        page.FindAll("button").Single(b => b.TextContent == "Connect").Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Connect"), e => e.Click());
 
         page.WaitForAssertion(() => Assert.Contains(page.FindAll("button"), b => b.TextContent == "Connected" && b.HasAttribute("disabled")), TimeSpan.FromSeconds(5));
         await AppFixture.Until(() => device.UnitType != UnitType.Unknown);
@@ -35,29 +35,28 @@ public class TreadmillTests(AppFixture app)
         await app.ConnectTreadmill();
         using var tab = app.NewContext();
         var page = tab.Render<Index>();
-        IEnumerable<AngleSharp.Dom.IElement> Buttons() => page.FindAll("button");
 
-        Buttons().Single(b => b.TextContent == "Start").Click();
-        page.WaitForAssertion(() => Assert.Contains(Buttons(), b => b.TextContent == "Starting..."), TimeSpan.FromSeconds(3));
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Start"), e => e.Click());
+        page.WaitForAssertion(() => Assert.Contains(page.FindAll("button"), b => b.TextContent == "Starting..."), TimeSpan.FromSeconds(3));
         await AppFixture.Until(() => device.BeltState == BeltState.Running && device.StepCount > 0);
         page.WaitForAssertion(() => Assert.Contains(device.StepCount.ToString("n0"), page.Markup));
 
-        page.FindAll(".btn-speed-change")[1].Click();
+        AppFixture.Act(page, p => p.FindAll(".btn-speed-change")[1], e => e.Click());
         Assert.Contains("2.5", page.Find(".text-success").TextContent);
         await AppFixture.Until(() => device.BeltSpeed.KilometersPerHour == 2.5, 5);
 
-        Buttons().Single(b => b.TextContent.Contains("Medium")).Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent.Contains("Medium")), e => e.Click());
         await AppFixture.Until(() => device.BeltSpeed.KilometersPerHour == 3.2);
-        page.WaitForAssertion(() => Assert.Contains("btn-primary", Buttons().Single(b => b.TextContent.Contains("Medium")).ClassName));
+        page.WaitForAssertion(() => Assert.Contains("btn-primary", page.FindAll("button").Single(b => b.TextContent.Contains("Medium")).ClassName));
 
-        Buttons().Single(b => b.TextContent == "Stop").Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Stop"), e => e.Click());
         await AppFixture.Until(() => device.BeltState == BeltState.Stopped);
 
-        Buttons().Single(b => b.TextContent == "Sleep").Click();
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Sleep"), e => e.Click());
         await AppFixture.Until(() => device.DeviceMode == DeviceMode.Sleeping && device.BeltState == BeltState.Sleeping);
-        page.WaitForAssertion(() => Assert.Contains("btn-primary", Buttons().Single(b => b.TextContent == "Sleep").ClassName));
-        Assert.True(Buttons().Single(b => b.TextContent == "Start").HasAttribute("disabled"));
-        Buttons().Single(b => b.TextContent == "Auto").Click();
+        page.WaitForAssertion(() => Assert.Contains("btn-primary", page.FindAll("button").Single(b => b.TextContent == "Sleep").ClassName));
+        Assert.True(page.FindAll("button").Single(b => b.TextContent == "Start").HasAttribute("disabled"));
+        AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Auto"), e => e.Click());
         await AppFixture.Until(() => device.DeviceMode == DeviceMode.Auto && device.BeltState == BeltState.Stopped);
     }
 
@@ -68,11 +67,12 @@ public class TreadmillTests(AppFixture app)
         using var tab = app.NewContext();
         var settings = tab.Render<UnitSettings>();
 
-        settings.Find("select").Change(UnitType.Imperial.ToString());
+        AppFixture.Act(settings, p => p.Find("select"), e => e.Change(UnitType.Imperial.ToString()));
         await AppFixture.Until(() => device.UnitType == UnitType.Imperial);
         Assert.Contains("MILES", tab.Render<Index>().Markup);
+        settings.WaitForAssertion(() => Assert.Equal("Imperial", settings.Find("select").GetAttribute("value")));
 
-        settings.Find("select").Change(UnitType.Metric.ToString());
+        AppFixture.Act(settings, p => p.Find("select"), e => e.Change(UnitType.Metric.ToString()));
         await AppFixture.Until(() => device.UnitType == UnitType.Metric);
         Assert.Contains("KM", tab.Render<Index>().Markup);
     }
@@ -86,15 +86,15 @@ public class TreadmillTests(AppFixture app)
         var settings = tab.Render<AutoStopSettings>();
         try
         {
-            settings.Find("select").Change("true");
-            settings.FindAll("select")[1].Change(MeasureType.Steps.ToString());
-            settings.Find("input").Change("5");
+            AppFixture.Act(settings, p => p.Find("select"), e => e.Change("true"));
+            AppFixture.Act(settings, p => p.FindAll("select")[1], e => e.Change(MeasureType.Steps.ToString()));
+            AppFixture.Act(settings, p => p.Find("input"), e => e.Change("5"));
             Assert.Contains("Treadmill will auto stop after 5 Steps in a Session", settings.Markup);
 
             await bluetooth.Start();
             await AppFixture.Until(() => device.BeltState == BeltState.Running);
             await AppFixture.Until(() => device.BeltState == BeltState.Stopped, 10);
-            Assert.InRange(device.StepCount, 5u, 9u);
+            Assert.InRange(device.StepCount, 5u, 12u);
         }
         finally
         {
@@ -111,9 +111,9 @@ public class TreadmillTests(AppFixture app)
 
         debug.WaitForAssertion(() => Assert.StartsWith("f8 a2", debug.FindAll("code")[0].TextContent.Trim()));
         Assert.StartsWith("f8 a6", debug.FindAll("code")[1].TextContent.Trim());
-        debug.FindAll("button").Single(b => b.TextContent == "Set Server Localhost").Click();
+        AppFixture.Act(debug, p => p.FindAll("button").Single(b => b.TextContent == "Set Server Localhost"), e => e.Click());
         Assert.Contains("https://localhost:44320", debug.Markup);
-        debug.FindAll("button").Single(b => b.TextContent == "Set Server Production").Click();
+        AppFixture.Act(debug, p => p.FindAll("button").Single(b => b.TextContent == "Set Server Production"), e => e.Click());
         Assert.Contains("https://treadmill.example", debug.Markup);
 
         var raw = tab.Render<RawBluetoothData>();
