@@ -1,4 +1,6 @@
 using Bunit;
+using Bunit.TestDoubles;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Components;
 using WalkingPadRemote.Components.Layout;
 using WalkingPadRemote.Components.Pages;
@@ -30,6 +32,8 @@ public class SettingsTests(AppFixture app)
             AppFixture.Act(page, p => p.FindAll("a").First(a => a.TextContent == "Settings" && !a.HasAttribute("href")), e => e.Click());
 
         Assert.True(dev.IsDeveloper);
+        // The page is drawn again, now with its developer link
+        Assert.Contains(tab.Services.GetRequiredService<BunitNavigationManager>().History, h => h.Options.ForceLoad);
         Assert.Contains("Developer Data", tab.Render<Settings>().Markup);
     }
 
