@@ -62,6 +62,8 @@ public class SettingsTests(AppFixture app)
 
         Assert.Contains("\"SlowSpeedName\":\"Stroll\"", SavedPreferences());
         Assert.Equal(2.5, settings.SlowSpeed.KilometersPerHour, 3);
+        AppFixture.Act(page, p => p.FindAll("input[type=number]")[0], e => e.Change("7"));
+        Assert.Equal(6, settings.SlowSpeed.KilometersPerHour, 3);
         Assert.DoesNotContain("Stroll", tab.Render<Index>().Markup);
         AppFixture.Act(page, p => p.FindAll("select")[0], e => e.Change("true"));
         Assert.Contains("Stroll", tab.Render<Index>().Markup);

@@ -95,7 +95,7 @@ namespace WalkingPadRemote.Components.Pages
 
             if(converterSpeed.KilometersPerHour > 6)
             {
-                converterSpeed = new UnitsNet.Speed(number, SpeedUnit.KilometerPerHour);
+                converterSpeed = new UnitsNet.Speed(6, SpeedUnit.KilometerPerHour);
             }
 
             switch (speedType)
