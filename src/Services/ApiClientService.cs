@@ -25,6 +25,7 @@ public class ApiClientService
     public void ClearKey()
     {
         Preferences.Remove("APIKey");
+        _http.DefaultRequestHeaders.Remove("X-Api-Key");
     }
 
     public bool IsAuthenticated()

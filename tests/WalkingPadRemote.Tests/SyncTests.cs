@@ -77,6 +77,7 @@ public class SyncTests(AppFixture app) : IAsyncLifetime
         AppFixture.Act(page, p => p.FindAll("button").Single(b => b.TextContent == "Unlink"), e => e.Click());
         Assert.Contains("Connect to Email", page.Markup);
         Assert.False(apiClient.IsAuthenticated());
+        Assert.False(app.Get<HttpClient>().DefaultRequestHeaders.Contains("X-Api-Key"));
     }
 
     [Fact]
