@@ -215,10 +215,15 @@ public class AutoStopService
                     if (stepGoal == 0)
                         return _device.RunTime;
 
-                    var percentStepIsComplete = ((steps * 1d) / (stepGoal * 1d));
-                    var percentStepIsIncomplete = 1 - percentStepIsComplete;
+                    // No steps yet, so no pace to estimate from
+                    if (steps == 0)
+                        return TimeSpan.Zero;
 
-                    var estimatedMaxTime = _device.RunTime * percentStepIsIncomplete;
+                    var percentStepIsComplete = ((steps * 1d) / (stepGoal * 1d));
+                    var percentStepIsIncomplete = Math.Max(0, 1 - percentStepIsComplete);
+
+                    // The steps left take as long, at the pace so far, as the steps done took
+                    var estimatedMaxTime = _device.RunTime * (percentStepIsIncomplete / percentStepIsComplete);
 
                     var maximumEstimatedTime = TimeSpan.FromHours(9);
                     if (estimatedMaxTime > maximumEstimatedTime)

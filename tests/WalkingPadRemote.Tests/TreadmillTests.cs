@@ -95,10 +95,16 @@ public class TreadmillTests(AppFixture app)
             await AppFixture.Until(() => device.BeltState == BeltState.Running);
             await AppFixture.Until(() => device.BeltState == BeltState.Stopped, 10);
             Assert.InRange(device.StepCount, 5u, 12u);
+
+            // Half the goal walked: as long again is left
+            AppFixture.Act(settings, p => p.FindAll("select")[3], e => e.Change("true"));
+            AppFixture.Act(settings, p => p.Find("input"), e => e.Change((device.StepCount * 2).ToString()));
+            Assert.Equal(device.RunTime.TotalSeconds, autoStop.EstimateTimeRemaining.TotalSeconds, 0.5);
         }
         finally
         {
             autoStop.IsAutoStopEnabled = false;
+            autoStop.ShouldEstimateTimeRemaining = false;
         }
     }
 
