@@ -135,6 +135,8 @@ public class HeartRateBluetoothService
         catch (Exception ex)
         {
             BPM = 0;
+            IsConnectingToDevice = false;
+            await InvokeStateHasChanged();
             Console.WriteLine(ex);
         }
     }

@@ -24,6 +24,8 @@ namespace WalkingPadRemote.Components.Pages
         {
             await InvokeAsync(() =>
             {
+                completeAchievements = achivement.Achivements.Where(x => x.PercentComplete == 100).OrderByDescending(x => x.Distance).ToList();
+                nextThreeAchivements = achivement.Achivements.Where(x => x.PercentComplete != 100).OrderBy(x => x.Distance).Take(3).ToList();
                 StateHasChanged();
             });
         }
