@@ -16,8 +16,7 @@ namespace WalkingPadRemote.Services
 			}
 			set
 			{
-				string json = value.ToString();
-				Preferences.Set("SlowSpeed", json);
+				Preferences.Set("SlowSpeed", value.ToString());
 			}
 		}
 
@@ -30,8 +29,7 @@ namespace WalkingPadRemote.Services
 			}
 			set
 			{
-				string json = value.ToString();
-				Preferences.Set("MediumSpeed", json);
+				Preferences.Set("MediumSpeed", value.ToString());
 			}
 		}
 
@@ -44,8 +42,7 @@ namespace WalkingPadRemote.Services
 			}
 			set
 			{
-				string json = value.ToString();
-				Preferences.Set("FastSpeed", json);
+				Preferences.Set("FastSpeed", value.ToString());
 			}
 		}
 
@@ -58,8 +55,7 @@ namespace WalkingPadRemote.Services
 			}
 			set
 			{
-				string json = value.ToString();
-				Preferences.Set("MaxSpeed", json);
+				Preferences.Set("MaxSpeed", value.ToString());
 			}
 		}
 
