@@ -137,8 +137,7 @@ public class AutoStopService
         set
         {
             AutoStopHasStopped = false;
-            var savedValue = (int)value;
-            Preferences.Set("AutoStopOnMeasure", savedValue);
+            Preferences.Set("AutoStopOnMeasure", (int)value);
         }
     }
     public int AutoStopOnValue
@@ -156,8 +155,7 @@ public class AutoStopService
         set
         {
             AutoStopHasStopped = false;
-            var savedValue = (int)value;
-            Preferences.Set("AutoStopOnCondition", savedValue);
+            Preferences.Set("AutoStopOnCondition", (int)value);
         }
     }
 
