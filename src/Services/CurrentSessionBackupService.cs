@@ -41,8 +41,8 @@ namespace WalkingPadRemote.Services
                 var deserialized = JsonSerializer.Deserialize<ApiInterface.HistoryEntry>(backup);
                 if(deserialized is not null)
                 {
-                    var history = _history.History.Where(x => x.Id == deserialized.Id).Any();
-                    if (history)
+                    var isAlreadyInHistory = _history.History.Where(x => x.Id == deserialized.Id).Any();
+                    if (isAlreadyInHistory)
                         return;
 
                     _history.History.Add(deserialized);
@@ -78,7 +78,7 @@ namespace WalkingPadRemote.Services
         public string CurrentSessionBackup
         {
             get { return Preferences.Get(nameof(CurrentSessionBackup), ""); }
-            set { Preferences.Set(nameof(CurrentSessionBackup), value.ToString()); }
+            set { Preferences.Set(nameof(CurrentSessionBackup), value); }
         }
 
         public void Dispose()
