@@ -76,12 +76,10 @@ namespace WalkingPadRemote.Services
             if (Achivements is null)
                 return;
 
-            var currentAchievement = Achivements
+            CurrentAchievement = Achivements
                 .Where(x => x.PercentComplete != 100)
                 .OrderByDescending(x => x.PercentComplete)
                 .FirstOrDefault();
-
-            CurrentAchievement = currentAchievement;
         }
 
         async void OnTimerElapsed(object x)
