@@ -62,7 +62,7 @@ public class MainLayout : LayoutComponentBase {
 
     private string convertExceptionToBase64(Exception exRaw) {
         return Convert.ToBase64String(
-            System.Text.ASCIIEncoding.UTF8.GetBytes(
+            System.Text.Encoding.UTF8.GetBytes(
                 exRaw.ToString()));
     }
 }
