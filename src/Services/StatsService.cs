@@ -97,7 +97,7 @@ namespace WalkingPadRemote.Services
             StepsToday = historyToday.Select(x => x.StepCount).Sum();
             StepsThisMonth = historyThisMonth.Select(x => x.StepCount).Sum();
             StepsThisYear = historyThisYear.Select(x => x.StepCount).Sum();
-            StepsTotal = query.Select(x => x.StepCount).Sum(); ;
+            StepsTotal = query.Select(x => x.StepCount).Sum();
 
 
             DistanceTodayKm = historyToday.Select(x => x.DistanceInKilometers).Sum();

@@ -14,7 +14,7 @@ public class AutoStopSettings : ComponentBase
   protected override void BuildRenderTree(RenderTreeBuilder __builder)
   {
     __builder.OpenComponent<WalkingPadRemote.Components.Shared.NavMenu>(0);
-    __builder.AddComponentParameter(1, "CurrentPage", (global::WalkingPadRemote.Models.PageEnum)(WalkingPadRemote.Models.PageEnum.Settings));
+    __builder.AddComponentParameter(1, "CurrentPage", WalkingPadRemote.Models.PageEnum.Settings);
     __builder.CloseComponent();
     __builder.AddMarkupContent(2, "\n");
     __builder.OpenElement(3, "div");
@@ -207,7 +207,7 @@ public class AutoStopSettings : ComponentBase
       else
       {
         #nullable restore
-        __Blazor.WalkingPadRemote.Components.Pages.AutoStopSettings.TypeInference.CreateInputSelect_6(__builder, 158, 159, (object) true, 160, "form-control", 161, autoStop.ShouldEstimateStepsRemaining, 162, EventCallback.Factory.Create<bool>(this, RuntimeHelpers.CreateInferredEventCallback(this, __value => autoStop.ShouldEstimateStepsRemaining = __value, autoStop.ShouldEstimateStepsRemaining)), 163, () => autoStop.ShouldEstimateStepsRemaining, 164, (RenderFragment)((__builder2) => {
+        __Blazor.WalkingPadRemote.Components.Pages.AutoStopSettings.TypeInference.CreateInputSelect_6(__builder, 158, 159, true, 160, "form-control", 161, autoStop.ShouldEstimateStepsRemaining, 162, EventCallback.Factory.Create<bool>(this, RuntimeHelpers.CreateInferredEventCallback(this, __value => autoStop.ShouldEstimateStepsRemaining = __value, autoStop.ShouldEstimateStepsRemaining)), 163, () => autoStop.ShouldEstimateStepsRemaining, 164, (RenderFragment)((__builder2) => {
           __builder2.AddMarkupContent(165, "<option value=\"false\">Steps Taken</option>\n                    ");
           __builder2.AddMarkupContent(166, "<option value=\"true\">Steps Remaining (Estimate)</option>");
         }

@@ -197,7 +197,7 @@ partial class Stats : ComponentBase, IDisposable
             .Where(x => x.ForDate.Year == month.Year)
             .OrderByDescending(x => x.CreatedOnUtc)
             .ToList();
-        return result!.AsQueryable();
+        return result.AsQueryable();
     }
 
     [Inject]

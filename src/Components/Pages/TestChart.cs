@@ -52,7 +52,7 @@ namespace WalkingPadRemote.Components.Pages
             builder.OpenComponent<ApexPointSeries<ChartData>>(0);
             // Every series reads the same list, so an added entry shows up in all five under its
             // Category.
-            builder.AddComponentParameter(1, "Items", (IEnumerable<ChartData>)Data);
+            builder.AddComponentParameter(1, "Items", Data);
             builder.AddComponentParameter(2, "SeriesType", SeriesType.Bar);
             builder.AddComponentParameter(3, "XValue", new Func<ChartData, object>(e => e.Category));
             builder.AddComponentParameter(4, "YValue", yValue);
